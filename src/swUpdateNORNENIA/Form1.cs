@@ -70,7 +70,6 @@ namespace swUpdateNORNENIA
         {
             m_controller.cancelUpdate();
             SetStartState();
-            m_labelStatus.Text = "update cancelled";
         }
 
         private void timer_Tick(object sender, EventArgs e)
@@ -124,6 +123,7 @@ namespace swUpdateNORNENIA
             m_buttonConnect.Enabled = true;
             m_buttonUpdate.Enabled = false;
             m_buttonCancel.Enabled = false;
+            m_labelStatus.Text = "not connected";
         }
 
         private const string m_NEW_SW_VERSION = "2.30";
