@@ -52,6 +52,7 @@ namespace swUpdateNORNENIA
 
         private void buttonUpdate_Click(object sender, EventArgs e)
         {
+            m_timer.Stop();
             m_buttonUpdate.Enabled = false;
             m_buttonCancel.Enabled = false;
             if (!m_controller.sendNewSwVersionIfPossible())
@@ -64,6 +65,7 @@ namespace swUpdateNORNENIA
             m_progressBar.Maximum = m_controller.CalculateSizeOfFirmwarePackage();
             m_progressBar.Value = 0;
             m_backgroundWorker.RunWorkerAsync();
+            m_timer.Start();
         }
 
         private void buttonCancel_Click(object sender, EventArgs e)

@@ -86,6 +86,7 @@ namespace NORNENIA
         {
             List<byte> pending = new List<byte>();
             byte[] buffer = new byte[65536];
+            m_AnswerDue = false;
             while (true)
             {
                 if (!socket.Poll(50000, SelectMode.SelectRead))
