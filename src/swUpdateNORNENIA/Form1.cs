@@ -29,7 +29,7 @@ namespace swUpdateNORNENIA
             }
             if (!m_controller.detectOldVersionsViaCmdFwUpdateStart())
             {
-                MessageBox.Show("The unit refused the update.");
+                MessageBox.Show("The unit refused the update or did not answer.");
                 SetStartState();
                 return;
             }
@@ -97,7 +97,14 @@ namespace swUpdateNORNENIA
         {
             if (!(bool)e.Result)
             {
-                m_controller.cancelUpdate();
+                try
+                {
+                    m_controller.cancelUpdate();
+                }
+                catch (Exception)
+                {
+                    // the cancel stops at a unit whose connection was lost
+                }
                 SetStartState();
                 MessageBox.Show("update failed");
                 return;

@@ -91,15 +91,14 @@ namespace swUpdateNORNENIA
             }
             catch (Exception)
             {
-                m_ASyncDataSendInProgress = false;
                 m_ErrorDuringASyncDataSend = true;
+                m_ASyncDataSendInProgress = false;
             }
         }
 
         private void BackgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             m_ASyncDataSendInProgress = false;
-            m_ErrorDuringASyncDataSend = false;
         }
 
         public bool IsASyncDataSendInProgress()
@@ -332,7 +331,7 @@ namespace swUpdateNORNENIA
             catch (Exception)
             {
                 disconnect();
-                return true;
+                return false;
             } 
             if (response.StartsWith("ERR") || response.StartsWith("\x1b[1;31mERR"))
             {
@@ -432,7 +431,7 @@ namespace swUpdateNORNENIA
         private Socket m_Socket;
         private System.IAsyncResult m_ConnectResult;
         private int m_Port;
-        private bool m_ASyncDataSendInProgress = false;
-        private bool m_ErrorDuringASyncDataSend = false;
+        private volatile bool m_ASyncDataSendInProgress = false;
+        private volatile bool m_ErrorDuringASyncDataSend = false;
     }
 }

@@ -303,14 +303,14 @@ namespace swUpdateNORNENIA
                 {
                     connection.PrepareForFpgaUpdate();
                 }
-                if (IsFpgaUpdateRunning())
-                    downloadFile2Bytes("fpga.flash", false, out fileSize);
+                if (IsFpgaUpdateRunning() && !downloadFile2Bytes("fpga.flash", false, out fileSize))
+                    return false;
                 foreach (fwUpdate connection in m_fwUpdates)
                 {
                     connection.PrepareForOrAfterFailsafeUpdate();
                 }
-                if (IsFpgaUpdateRunning())
-                    downloadFile2Bytes("failsafe.flash", false, out fileSize);
+                if (IsFpgaUpdateRunning() && !downloadFile2Bytes("failsafe.flash", false, out fileSize))
+                    return false;
                 foreach (fwUpdate connection in m_fwUpdates)
                 {
                     connection.PrepareForOrAfterFailsafeUpdate();
@@ -324,7 +324,8 @@ namespace swUpdateNORNENIA
                 {
                     connection.PrepareForMainappUpdate();
                 }
-                downloadFile2Bytes("mainapp.flash", false, out fileSize);
+                if (!downloadFile2Bytes("mainapp.flash", false, out fileSize))
+                    return false;
                 System.Threading.Thread.Sleep(4000);
             }
             catch (Exception)

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using NORNENIA;
 using Xunit;
 
@@ -31,8 +35,12 @@ namespace swUpdateNORNENIA.Tests
         public void ConnectReadsTheOldVersions()
         {
             Assert.False(new fwUpdateController().connect("127.0.0.1"));
+            StartDroppingBaseUnit();
+            fwUpdateController controller = new fwUpdateController();
+            Assert.True(controller.connect("127.0.0.1"));
+            Assert.False(controller.detectOldVersionsViaCmdFwUpdateStart());
             StartUnits("2.20", "1.05", 0, false);
-            fwUpdateController controller = Detect("2.30", "1.10");
+            controller = Detect("2.30", "1.10");
             Assert.Equal("2.20", controller.GetOldSwVersion());
             Assert.Equal("1.05", controller.GetOldFpgaVersion());
             Assert.True(controller.IsFpgaUpdateNecessary());
@@ -99,6 +107,26 @@ namespace swUpdateNORNENIA.Tests
         }
 
         [Fact]
+        public void UpdateFailsOnAnInvalidRecordOrALostUnit()
+        {
+            StartUnits("2.20", "1.10", 0, false);
+            File.AppendAllLines("mainapp.flash", new string[] { "no S-record" });
+            fwUpdateController controller = Prepare();
+            controller.CalculateSizeOfFirmwarePackage();
+            Assert.False(controller.TransferFirmware());
+            controller.disconnect();
+            StopUnits();
+            StartDroppingBaseUnit("SW:2.20,FPGA:1.10", "OK", "OK", null);
+            m_units.Add(new Unit(10104, "2.20", "1.10", false, m_log));
+            File.Delete("mainapp.flash");
+            WriteSRecords("mainapp.flash", 250);
+            controller = Prepare();
+            controller.CalculateSizeOfFirmwarePackage();
+            Assert.False(controller.TransferFirmware());
+            controller.disconnect();
+        }
+
+        [Fact]
         public void RefusalCancelAndKeepAlive()
         {
             StartUnits("2.20", "1.05", 0, true);
@@ -126,12 +154,19 @@ namespace swUpdateNORNENIA.Tests
             return controller;
         }
 
-        // Connect, Update and the end of the transfer as Form1 runs them.
-        private static void Update()
+        // Connect and Update as Form1 runs them, up to the transfer.
+        private static fwUpdateController Prepare()
         {
             fwUpdateController controller = Detect("2.30", "1.10");
             Assert.False(controller.areSwVersionsIncompatible());
             Assert.True(controller.sendNewSwVersionIfPossible());
+            return controller;
+        }
+
+        // Then the transfer and its end.
+        private static void Update()
+        {
+            fwUpdateController controller = Prepare();
             int size = controller.CalculateSizeOfFirmwarePackage();
             Assert.Equal(3060, size);
             Assert.True(controller.TransferFirmware());
@@ -147,6 +182,31 @@ namespace swUpdateNORNENIA.Tests
         private void StartUnits(string swVersion, string fpgaVersion, int subUnits, bool refuse)
         {
             m_units.AddRange(Unit.StartAll(swVersion, fpgaVersion, subUnits, refuse, m_log));
+        }
+
+        // A base unit on 5023 that answers each message it gets with the next answer (null: none),
+        // then drops the connection with a reset.
+        private static void StartDroppingBaseUnit(params string[] answers)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 5023);
+            listener.Start();
+            Thread thread = new Thread(() =>
+            {
+                Socket socket = listener.AcceptSocket();
+                listener.Stop();
+                byte[] buffer = new byte[4000];
+                foreach (string answer in answers)
+                {
+                    socket.Receive(buffer);
+                    if (answer != null)
+                        socket.Send(Encoding.ASCII.GetBytes(answer + "\r\n"));
+                }
+                socket.Receive(buffer);
+                socket.LingerState = new LingerOption(true, 0);
+                socket.Close();
+            });
+            thread.IsBackground = true;
+            thread.Start();
         }
 
         private void StopUnits()
