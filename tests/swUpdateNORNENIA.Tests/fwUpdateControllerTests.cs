@@ -118,7 +118,7 @@ namespace swUpdateNORNENIA.Tests
             StopUnits();
             StartDroppingBaseUnit("SW:2.20,FPGA:1.10", "OK", "OK", null);
             m_units.Add(new Unit(10104, "2.20", "1.10", false, m_log));
-            File.Delete("mainapp.flash");
+            File.Delete("mainapp.flash"); // not overwritten: the controller left the bad file open
             WriteSRecords("mainapp.flash", 250);
             controller = Prepare();
             controller.CalculateSizeOfFirmwarePackage();
