@@ -87,7 +87,7 @@ namespace swUpdateNORNENIA
             {
                 m_Socket.Send((byte[])e.Argument);
                 System.Threading.Thread.Sleep(30);
-                string tmpStr = getResponse();
+                getResponse();
             }
             catch (Exception)
             {
